@@ -249,7 +249,7 @@ namespace UCEmailSender
             this.chkTLS.Name = "chkTLS";
             this.chkTLS.Size = new System.Drawing.Size(47, 16);
             this.chkTLS.TabIndex = 14;
-            this.chkTLS.Text = "SSL";
+            this.chkTLS.Text = "TLS";
             this.chkTLS.UseVisualStyleBackColor = true;
             // 
             // FormConfig

@@ -211,7 +211,7 @@ namespace UCEmailSender
         {
             bool returnResult = false;
 
-            m_szConnection = string.Format("Server={0};User Id={1};Password={2};Database={3};Encoding={4};", _szDBIPAddr, "postgres", "<db-password>", "ucdatabase", "Unicode");
+            m_szConnection = string.Format("Server={0};User Id={1};Password={2};Database={3};Encoding={4};", _szDBIPAddr, "postgres", "<db-password>", "ucdatabase", "UTF8");
 
             try
             {
@@ -382,6 +382,7 @@ namespace UCEmailSender
 						Hlp.DbgOut("No result from SMTP setting");
 					returnResult = false;
 				}
+				npgsqlDr.Close();
                 }
                 catch (Exception ex)
                 {
@@ -482,6 +483,7 @@ namespace UCEmailSender
 
 			    if (!npgsqlDr.HasRows)
 			    {
+				    npgsqlDr.Close();
 				    // Next, we get a record which is in the state 0 or 3, fewest trials first.
 				    npgsqlCmd = new NpgsqlCommand("SELECT * FROM (email_sendresult esr LEFT JOIN userinf ui ON esr.client_key = ui.user_key) WHERE (esr.current_state = " + EMAIL_STATE_NOTSENT.ToString() + "  OR esr.current_state = " + EMAIL_STATE_SENTFAILED.ToString() + "  )  AND esr.number_of_trial < " + m_nMaxTrial.ToString() + "  AND ui.user_id <> '' AND ui.first_name <> '' AND ui.email_address1 <> ''  AND ui.user_id NOTNULL AND ui.first_name NOTNULL AND ui.email_address1 NOTNULL  ORDER BY esr.number_of_trial ASC, esr.result_key ASC LIMIT 1;", m_npgsqlConn);
 				    npgsqlDr = npgsqlCmd.ExecuteReader();
@@ -541,6 +543,7 @@ namespace UCEmailSender
 					    Hlp.DbgOut("No result from [" + npgsqlCmd.CommandText + "]");
 				    returnResult = false;
 			    }
+			    npgsqlDr.Close();
             }
             catch (Exception ex)
             {
@@ -613,6 +616,7 @@ namespace UCEmailSender
 						         "---- End of email body ----");
 				        }
 			        }
+			        npgsqlDr.Close();
 
 			        returnResult = true;
                 }
