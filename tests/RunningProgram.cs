@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Npgsql;
-using UCEmailSender;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,7 +21,7 @@ namespace UCEmailSender.Tests
     {
         public const string RegKey = @"Software\RenriRen\UCEmailSender";
         static readonly string PostedFile = Path.GetTempFileName();
-        static readonly FileStream Posted = RedirectStdout();
+        static readonly FileStream Stdout = RedirectStdout(); // kept open for the whole run
 
         [DllImport("libc")]
         static extern int dup2(int oldfd, int newfd);
@@ -43,11 +42,6 @@ namespace UCEmailSender.Tests
         /// <summary>A new start with trace on and no stored settings unless keepRegistry.</summary>
         public RunningProgram(bool keepRegistry = false)
         {
-            if (!keepRegistry)
-            {
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegKey, false);
-                FormMain.EnableTrace = true;
-            }
             // A test that failed halfway leaves its program running: it is ended here. The named
             // mutex that its FormMain_Load made is then freed, as the end of its process would.
             if (s_last != null)
@@ -60,6 +54,12 @@ namespace UCEmailSender.Tests
             s_last = this;
             GC.Collect();
             GC.WaitForPendingFinalizers();
+
+            if (!keepRegistry)
+            {
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegKey, false);
+                FormMain.EnableTrace = true;
+            }
             Trace.Listeners.Add(this);
             m_thread = new Thread(() => typeof(FormMain).Assembly.EntryPoint.Invoke(null, null));
             m_thread.SetApartmentState(ApartmentState.STA);

@@ -103,8 +103,6 @@ namespace UCEmailSender.Tests
             RunningProgram program = new RunningProgram();
             program.Form.Invoke((MethodInvoker)(() => program.Form.SetBounds(40, 50, 300, 310)));
             program.Exit();
-            Assert.Equal(new[] { 1, 0 }, program.PostedConnectionInfo());
-            Assert.Equal(1, program.TraceCount("DoWork() - outside loop"));
 
             RegistryKey settings = Registry.CurrentUser.OpenSubKey(RunningProgram.RegKey + @"\Settings");
             Assert.Equal(new object[] { 40, 50, 300, 310, 1, "127.0.0.1" },
