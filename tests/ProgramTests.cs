@@ -8,7 +8,7 @@ namespace UCEmailSender.Tests
         [Fact]
         public void StartsWithItsMenusAndClosesWithItsWorkerStopped()
         {
-            Db.Reset(1, 5, 2526);
+            Db.Reset(0, 5, SendingTests.SmtpPort);
             RunningProgram program = new RunningProgram();
 
             Assert.Equal(new[] { "&Server", "&Trace" }, program.Form.Menu.MenuItems.Cast<System.Windows.Forms.MenuItem>().Select(m => m.Text));

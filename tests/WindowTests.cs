@@ -21,6 +21,7 @@ namespace UCEmailSender.Tests
                 program.WaitForTrace("We have 0 record(s) in the table, emailtosend.");
 
                 program.Click(program.ServerMenu("St&op Server"));
+                program.WaitForTrace("DoWork() - inside loop - Doing nothing");
                 int key = Db.Queue("jdoe", "John", "john@example.com");
                 program.Click(program.ServerMenu("St&op Server"));
                 program.WaitForTrace("DoWork() - inside loop - Doing nothing", 2);
