@@ -50,6 +50,8 @@ namespace UCEmailSender
         // about workerThread
         MainWorker m_workerObject = new MainWorker();
         Thread m_workerThread = null;
+        // The single-instance mutex, kept while this instance runs; null in a second instance.
+        Mutex m_mutex = null;
 
         public enum ConnectionResult
         {
@@ -259,7 +261,9 @@ namespace UCEmailSender
             {
                 MessageBox.Show("Another program is running!");
                 Application.Exit();
+                return;
             }
+            m_mutex = mutex;
 
             RestoreConfig();
             StartService();
@@ -310,10 +314,12 @@ namespace UCEmailSender
 
         private void StoreConfigToRegistry()
         {
-            RegEmailSender.SetValue(RegSection, "X", Left);
-            RegEmailSender.SetValue(RegSection, "Width", Width);
-            RegEmailSender.SetValue(RegSection, "Y", Top);
-            RegEmailSender.SetValue(RegSection, "Height", Height);
+            // A minimized window keeps its place in RestoreBounds.
+            System.Drawing.Rectangle bounds = (WindowState == FormWindowState.Minimized) ? RestoreBounds : Bounds;
+            RegEmailSender.SetValue(RegSection, "X", bounds.Left);
+            RegEmailSender.SetValue(RegSection, "Width", bounds.Width);
+            RegEmailSender.SetValue(RegSection, "Y", bounds.Top);
+            RegEmailSender.SetValue(RegSection, "Height", bounds.Height);
             // Trace is stored as 1 or 0 and read back as on only when the value is 1.
             RegEmailSender.SetValue(RegSection, "EnableTrace", (EnableTrace) ? 1 : 0);
             RegEmailSender.SetValue(RegSection, "DBIPAddr", m_szDBIPAddr);
@@ -424,9 +430,10 @@ namespace UCEmailSender
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (EnableTrace) Hlp.DbgOut("In FormClosing()");
-            // StopService runs first so the manager hears CONNECTION_NO before exit. Join then
-            // blocks the UI thread until DoWork returns.
-            StopService();
+            // StopService runs first so the manager hears CONNECTION_NO before exit; a second
+            // instance, which reported nothing, skips it. Join then blocks the UI thread until
+            // DoWork returns.
+            if (m_mutex != null) StopService();
 
             if (m_workerThread.IsAlive)
             {
@@ -439,8 +446,8 @@ namespace UCEmailSender
         {
             if (EnableTrace) Hlp.DbgOut("In FormClosed()");
             // Saving in FormClosed records the final position and trace state, including a DB
-            // address changed in the configuration dialog.
-            StoreConfigToRegistry();
+            // address changed in the configuration dialog. A second instance leaves them as stored.
+            if (m_mutex != null) StoreConfigToRegistry();
         }
         #endregion
     }

@@ -215,8 +215,12 @@ namespace UCEmailSender
 
             try
             {
-                if (m_npgsqlConn == null)
+                // A connection made for another address is closed and made again for this one.
+                if (m_npgsqlConn == null || m_npgsqlConn.Host != _szDBIPAddr)
+                {
+                    CloseDB();
                     m_npgsqlConn = new NpgsqlConnection(m_szConnection);
+                }
 
                 if (m_npgsqlConn.State != ConnectionState.Open)
                     m_npgsqlConn.Open();
@@ -557,7 +561,7 @@ namespace UCEmailSender
 
         private bool MakeEmailContents(ref EmailRecord er)
         {
-            bool returnResult = true;
+            bool returnResult = false;
 
             switch (er.Kind)
             {

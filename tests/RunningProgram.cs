@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -39,8 +40,11 @@ namespace UCEmailSender.Tests
         readonly Thread m_thread;
         public readonly FormMain Form;
 
-        /// <summary>A new start with trace on and no stored settings unless keepRegistry.</summary>
-        public RunningProgram(bool keepRegistry = false)
+        /// <summary>
+        /// A new start with trace on and no stored settings unless keepRegistry. It waits for the
+        /// start's report to ServerManager unless secondInstance.
+        /// </summary>
+        public RunningProgram(bool keepRegistry = false, bool secondInstance = false)
         {
             // A test that failed halfway leaves its program running: it is ended here. The named
             // mutex that its FormMain_Load made is then freed, as the end of its process would.
@@ -50,6 +54,9 @@ namespace UCEmailSender.Tests
                     s_last.Form.BeginInvoke((MethodInvoker)s_last.Form.Close);
                 s_last.m_thread.Join(30000);
                 Trace.Listeners.Remove(s_last);
+                Mutex mutex = (Mutex)typeof(FormMain).GetField("m_mutex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s_last.Form);
+                if (mutex != null)
+                    mutex.Dispose();
             }
             s_last = this;
             GC.Collect();
@@ -66,7 +73,8 @@ namespace UCEmailSender.Tests
             m_thread.Start();
             WaitFor(() => Application.OpenForms.OfType<FormMain>().Any());
             Form = Application.OpenForms.OfType<FormMain>().First();
-            WaitForPosted(1);
+            if (!secondInstance)
+                WaitForPosted(1);
         }
 
         public override void Write(string message) { WriteLine(message); }
@@ -162,11 +170,11 @@ namespace UCEmailSender.Tests
             Query("INSERT INTO email_smtp_server VALUES ('127.0.0.1', @p0, 'sender', @p1, 0, 0, 'sender@example.com')", smtpPort, EncodedPassword);
         }
 
-        /// <summary>Adds a user and a queued new-account record for them; returns the record's key.</summary>
-        public static int Queue(string userID, string firstName, string email, int numberOfTrial = 0)
+        /// <summary>Adds a user and a queued record of kind (1, new account) for them; returns the record's key.</summary>
+        public static int Queue(string userID, string firstName, string email, int kind = 1)
         {
             int userKey = (int)Query("INSERT INTO userinf (user_id, first_name, email_address1) VALUES (@p0, @p1, @p2) RETURNING user_key", userID, firstName, email);
-            return (int)Query("INSERT INTO email_sendresult (kind, client_key, number_of_trial) VALUES (1, @p0, @p1) RETURNING result_key", userKey, numberOfTrial);
+            return (int)Query("INSERT INTO email_sendresult (kind, client_key) VALUES (@p0, @p1) RETURNING result_key", kind, userKey);
         }
 
         public static int State(int resultKey)

@@ -17,17 +17,21 @@ namespace UCEmailSender.Tests
         }
 
         [Fact]
-        public void SendsEachQueuedRecordFromTheTemplate()
+        public void SendsEachQueuedNewAccountRecordFromTheTemplate()
         {
             Db.Reset(1, 5, SmtpPort);
             Db.Query("INSERT INTO email_useradded VALUES ('Welcome', 'Dear %userName%, your ID is %userID%.')");
             int john = Db.Queue("jdoe", "John", "john@example.com");
             int anna = Db.Queue("asmith", "Anna", "anna@example.com");
+            int other = Db.Queue("bjones", "Bob", "bob@example.com", kind: 0);
 
             RunningProgram program = new RunningProgram();
             RunningProgram.WaitFor(() => Db.State(john) == 2 && Db.State(anna) == 2);
+            program.WaitForTrace("kind: 0");
             program.Exit();
 
+            // A record of another kind has no contents to send, so it stays queued.
+            Assert.Equal(0, Db.State(other));
             Assert.Equal(2, m_smtp.ReceivedEmailCount);
             SmtpMessage mail = m_smtp.ReceivedEmail.Single(m => m.ToAddresses[0].Address == "john@example.com");
             Assert.Equal("Welcome", mail.Subject);

@@ -69,13 +69,16 @@ namespace UCEmailSender.Tests
 
             Configure(program, dialog => { shown = Shown(dialog); Answer(dialog, "localhost", "btnCancel"); });
             Assert.Equal("127.0.0.1 127.0.0.1 2526 sender sender@example.com", shown);
-            Configure(program, dialog => { shown = Shown(dialog); Answer(dialog, "localhost", "btnOK"); });
+            Configure(program, dialog => { shown = Shown(dialog); Answer(dialog, "127.0.0.2", "btnOK"); });
             Assert.StartsWith("127.0.0.1 ", shown);
             Configure(program, dialog => { shown = Shown(dialog); Answer(dialog, "", "btnCancel"); });
-            Assert.StartsWith("localhost ", shown);
+            Assert.StartsWith("127.0.0.2 ", shown);
 
+            // The worker's next pass connects to the new address, where no database listens.
+            program.Click(program.ServerMenu("S&tart Server"));
+            program.WaitForTrace("SQL: [Server=127.0.0.2]");
             program.Exit();
-            Assert.Equal("localhost", Registry.CurrentUser.OpenSubKey(RunningProgram.RegKey + @"\Settings").GetValue("DBIPAddr"));
+            Assert.Equal("127.0.0.2", Registry.CurrentUser.OpenSubKey(RunningProgram.RegKey + @"\Settings").GetValue("DBIPAddr"));
         }
 
         [Fact]
