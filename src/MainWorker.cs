@@ -628,6 +628,8 @@ namespace UCEmailSender
                 {
                     if (FormMain.EnableTrace)
                         Hlp.DbgOut("Error in MakeEmailContentsForNewAccount() : " + ex.Message);
+                    if (npgsqlDr != null)
+                        npgsqlDr.Close();
                     returnResult = false;
                 }
             }

@@ -56,6 +56,23 @@ namespace UCEmailSender.Tests
         }
 
         [Fact]
+        public void SendsOnceATemplateWithoutContentIsMended()
+        {
+            Db.Reset(1, 5, SmtpPort);
+            Db.Query("INSERT INTO email_useradded VALUES ('Welcome', NULL)");
+            int key = Db.Queue("jdoe", "John", "john@example.com");
+
+            RunningProgram program = new RunningProgram();
+            program.WaitForTrace("Email Title : Welcome");
+            Db.Query("UPDATE email_useradded SET email_content = 'Dear %userName%.'");
+            program.Click(program.ServerMenu("S&tart Server"));
+            RunningProgram.WaitFor(() => Db.State(key) == 2);
+            program.Exit();
+
+            Assert.Equal("Dear John.", Assert.Single(m_smtp.ReceivedEmail).MessageParts[0].BodyData);
+        }
+
+        [Fact]
         public void MarksTheRecordFailedWhenTheSmtpServerIsDownAndStopsAtTheRetryCount()
         {
             Db.Reset(1, 1, SmtpPort + 1); // nothing listens there
