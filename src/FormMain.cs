@@ -378,9 +378,9 @@ namespace UCEmailSender
             base.WndProc(ref m);
         }
 
-        private void ReceivedServerManagerMessage(IntPtr intPtr)
+        private void ReceivedServerManagerMessage(IntPtr wParam)
         {
-            int commandCode = intPtr.ToInt32();
+            int commandCode = wParam.ToInt32();
 
             switch (commandCode)
             {
@@ -391,7 +391,7 @@ namespace UCEmailSender
 
                     return;
             }
-            if (EnableTrace) Hlp.DbgOut("Received : Message = WM_SERVERMANAGER_CONTROL(0x0400 + 103), wParam = " + intPtr.ToString());
+            if (EnableTrace) Hlp.DbgOut("Received : Message = WM_SERVERMANAGER_CONTROL(0x0400 + 103), wParam = " + wParam.ToString());
         }
 
         /// <summary>
