@@ -195,9 +195,9 @@ namespace UCEmailSender
             confForm.SMTPID = m_szSmtpID;
             confForm.SMTPPassword = m_szSmtpPassword;
             confForm.SMTPSPA = m_bSmtpSpa;
-            confForm.SSLAuto = (m_nSSL == 1);
-            confForm.SSL = (m_nSSL == 2);
-            confForm.TLS = (m_nSSL == 3);
+            confForm.SSLAuto = (m_nSSL == (int)MainWorker.SSL.SSL_AUTO);
+            confForm.SSL = (m_nSSL == (int)MainWorker.SSL.SSL_SSL);
+            confForm.TLS = (m_nSSL == (int)MainWorker.SSL.SSL_TLS);
             confForm.EmailFrom = m_szEmail;
 
             DialogResult confResult = DialogResult.None;
