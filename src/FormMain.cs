@@ -200,8 +200,7 @@ namespace UCEmailSender
             confForm.TLS = (m_nSSL == (int)MainWorker.SSL.SSL_TLS);
             confForm.EmailFrom = m_szEmail;
 
-            DialogResult confResult = DialogResult.None;
-            confResult = confForm.ShowDialog();
+            DialogResult confResult = confForm.ShowDialog();
             if (confResult == DialogResult.OK)
             {
                 m_szDBIPAddr = confForm.DBIPAddr;
@@ -300,7 +299,7 @@ namespace UCEmailSender
                 Top = (int)RegEmailSender.GetValue(RegSection, "Y");
                 Height = (int)RegEmailSender.GetValue(RegSection, "Height");
                 enableTrace = (int)RegEmailSender.GetValue(RegSection, "EnableTrace");
-                EnableTrace = (enableTrace == 1) ? true : false;
+                EnableTrace = (enableTrace == 1);
                 Menu.MenuItems["MenuTrace"].MenuItems["EnableTrace"].Checked = EnableTrace;
                 m_szDBIPAddr = (string)RegEmailSender.GetValue(RegSection, "DBIPAddr");
                 m_workerObject.SetDBIP(m_szDBIPAddr);
@@ -334,7 +333,7 @@ namespace UCEmailSender
             m_workerObject.SetDoNothing(false);
             m_workerObject.TriggerThread();
 
-            PostMsgToServerManager((uint)WM_USER_CONNECTION_INFO, (IntPtr)(int)ServerNumber.NUMBER_EMAILSENDER, (IntPtr)(int)ConnectionResult.CONNECTION_OK);
+            PostMsgToServerManager(WM_USER_CONNECTION_INFO, (IntPtr)(int)ServerNumber.NUMBER_EMAILSENDER, (IntPtr)(int)ConnectionResult.CONNECTION_OK);
         }
 
         public void StopService()
@@ -344,7 +343,7 @@ namespace UCEmailSender
             m_workerObject.SetDoNothing(true);
             m_workerObject.TriggerThread();
 
-            PostMsgToServerManager((uint)WM_USER_CONNECTION_INFO, (IntPtr)(int)ServerNumber.NUMBER_EMAILSENDER, (IntPtr)(int)ConnectionResult.CONNECTION_NO);
+            PostMsgToServerManager(WM_USER_CONNECTION_INFO, (IntPtr)(int)ServerNumber.NUMBER_EMAILSENDER, (IntPtr)(int)ConnectionResult.CONNECTION_NO);
         }
         #endregion
 

@@ -337,7 +337,7 @@ namespace UCEmailSender
 							m_nSmtpPort = (int)npgsqlDr["server_port_number"];
 							m_szSmtpID = (string)npgsqlDr["user_id"];
 							m_szSmtpPassword = (string)npgsqlDr["user_password"];
-							m_bSmtpSpa = ((int)npgsqlDr["use_spa"] == 1) ? true : false;
+							m_bSmtpSpa = ((int)npgsqlDr["use_spa"] == 1);
                             m_nSSLType = (SSL)(int)npgsqlDr["connect_type"];
 							m_szEmailFrom = (string)npgsqlDr["return_email_address"];
 
@@ -411,7 +411,6 @@ namespace UCEmailSender
 
             if (m_npgsqlConn.State == ConnectionState.Open)
             {
-                iresult = 0;
                 iresult = GetCountFromEmailSendResult();
                 if (iresult > 0)
                 {
